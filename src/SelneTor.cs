@@ -399,8 +399,9 @@ namespace SelneTor
 				if (!dataCopy.EndsWith("\r\n") && !dataCopy.EndsWith("\n\r") && !dataCopy.Trim().EndsWith("? :"))
 				{
 					// When the text does not end with a line terminator or a question marker, the
-					// part from the last CR or LF onward is kept. If there is no CR or LF at all,
-					// the whole text is kept.
+					// part from the last CR or LF onward is kept for the next call and not parsed
+					// now. If there is no CR or LF at all, the whole text is kept and nothing is
+					// parsed yet.
 					int indexLastTerminator = dataCopy.LastIndexOfAny(new char[] { '\r', '\n' });
 					if (indexLastTerminator < 0)
 					{
@@ -410,6 +411,7 @@ namespace SelneTor
 					{
 						dataBuffer = dataCopy.Substring(indexLastTerminator);
 					}
+					dataCopy = dataCopy.Substring(0, dataCopy.Length - dataBuffer.Length);
 				}
 
 				// Add the question prefix marker in place of the '? :'.

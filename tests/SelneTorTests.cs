@@ -84,6 +84,22 @@ namespace SelneTor.Tests
 		}
 
 		[Fact]
+		public void ALineSplitAcrossTwoReadsIsRaisedOnceWhole()
+		{
+			Events events = new Events();
+			using (DevicePair pair = new DevicePair())
+			using (SelneTor tor = Record(new SelneTor(pair.Host, null), events))
+			{
+				tor.OpenSerialConnection(true);
+				pair.Send("Data :19+1\r\nLev");
+				Thread.Sleep(300);
+				pair.Send("el =3\r\n");
+				Assert.True(Events.WaitFor(() => events.Count == 3));
+				Assert.Equal(new[] { "opened ", "data Data :19+1", "answer Level =3" }, events);
+			}
+		}
+
+		[Fact]
 		public void ReceivedDataIsRaisedOnTheThreadOfTheUIControl()
 		{
 			Control control = null;
