@@ -6,4 +6,8 @@ $(PRELOAD): stubs/ptymodem.c
 test: $(PRELOAD)
 	LD_PRELOAD=$(CURDIR)/$(PRELOAD) xvfb-run -a dotnet test tests
 
-.PHONY: test
+example: $(PRELOAD)
+	dotnet build -v q example
+	LD_PRELOAD=$(CURDIR)/$(PRELOAD) mono example/bin/Debug/net48/Example.exe $(PORT)
+
+.PHONY: test example
