@@ -48,14 +48,16 @@ namespace SelneTor.Tests
 		}
 
 		/// <summary>
-		/// Ends socat, so the device end is gone.
+		/// Ends socat, so the device end is gone, and removes the pair's folder.
 		/// </summary>
 		public void End()
 		{
 			device.Close();
-			if (!socat.HasExited)
-				socat.Kill();
+			if (socat.HasExited)
+				return;
+			socat.Kill();
 			socat.WaitForExit();
+			Directory.Delete(Path.GetDirectoryName(Host), true);
 		}
 
 		public void Dispose()
