@@ -136,6 +136,8 @@ namespace SelneTor.Tests
 			{
 				tor.OpenSerialConnection(true);
 				pair.End();
+				// Lets the receive side report the gone device first, so only the write is heard.
+				Thread.Sleep(200);
 				tor.SerialConnectionDeviceError += (sender, e) => events.Record("error", e.Message);
 				tor.WriteToSerialConnection("level\r\n");
 				Assert.NotEmpty(events);
