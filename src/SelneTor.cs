@@ -515,9 +515,8 @@ namespace SelneTor
 				if (UIControl != null && UIControl.InvokeRequired)
 				{
 					//perform this function on UIControl for avoiding cross thread eror
-					UIControl.Invoke(new QuestionReceivedHandler(QuestionReceived), new object[] { item + "? :"});
-					// On this cross-thread path the text passed to subscribers has "? :" appended.
-					// The direct call below passes the item unchanged.
+					UIControl.Invoke(new QuestionReceivedHandler(QuestionReceived), new object[] { item });
+					// Subscribers get the same text as on the direct call below.
 					return;
 				}
 				QuestionReceived(item);
