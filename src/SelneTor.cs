@@ -269,9 +269,8 @@ namespace SelneTor
 		{
 			if(serialConnection.IsOpen)
 			{
-				// Despite its name, this flag holds whether the previous character was a digit.
-				// Starting it at true gives the first character the short pause.
-				bool lastCharIsSpace=true;
+				// Starting this flag at true gives the first character the short pause.
+				bool lastCharIsDigit=true;
 
 				//I write each letter of the command seperately because its only way that the storage will respond for all the commands in the line
 				foreach (char letter in data)
@@ -279,7 +278,7 @@ namespace SelneTor
 					// A digit that follows a non-digit waits 1000 ms; every other character waits
 					// 100 ms. For "gain0", g, a, i and n each wait 100 ms and 0 waits 1000 ms. The
 					// call blocks its thread for the sum of all pauses.
-					if( lastCharIsSpace==false && char.IsNumber(letter))
+					if( lastCharIsDigit==false && char.IsNumber(letter))
 					{
 						WaitTime(1000);
 					}
@@ -288,7 +287,7 @@ namespace SelneTor
 						WaitTime();
 					}
 					serialConnection.Write(letter.ToString());
-					lastCharIsSpace = char.IsNumber(letter) ;
+					lastCharIsDigit = char.IsNumber(letter) ;
 				}
 
 				//wait a little time at the end of the command
