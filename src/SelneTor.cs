@@ -413,7 +413,7 @@ namespace SelneTor
 					dataCopy = dataCopy.Substring(0, dataCopy.Length - dataBuffer.Length);
 				}
 
-				// Add the question prefix marker in place of the '? :'.
+				// Put the question prefix marker before each '? :'.
 				dataCopy = dataCopy.Replace("? :", QUESTION_PREFIX + "? :");
 
 				//Seperate the lines in the data and operate events of different types of data
